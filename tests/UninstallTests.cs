@@ -1,0 +1,44 @@
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+using H = Harness;
+
+public class UninstallTests
+{
+    private static string Install()
+    {
+        H.Reset();
+        string customer = H.Customer();
+        Assert.Equal(0, H.Run(Path.Combine(customer, "Install BLoc.exe")).Item1);
+        return customer;
+    }
+
+    [Fact]
+    public void UninstallFromTheInstallFolderRemovesEverything()
+    {
+        Install();
+        H.Seed(H.UninstallKey + @"\ours", "UrlUpdateInfo", "file:///old/BLocPPTAddIn/PowerPointAddIn2.vsto");
+        H.Seed(H.UninstallKey + @"\foreign", "UrlUpdateInfo", "file:///old/Other.vsto");
+
+        Assert.Equal(0, H.Run(Path.Combine(H.InstallDir, "Uninstall BLoc.exe")).Item1);
+
+        Assert.False(H.KeyExists(H.AddinKey));
+        Assert.False(H.KeyExists(H.InclusionKey));
+        Assert.False(H.Trusted(H.StubCert()));
+        Assert.False(H.KeyExists(H.UninstallKey + @"\ours"));
+        Assert.True(H.KeyExists(H.UninstallKey + @"\foreign"));
+        Assert.True(H.GoneSoon(H.InstallDir));
+    }
+
+    [Fact]
+    public void UninstallFromOutsideFindsTheCertificateInAddIn()
+    {
+        string customer = Install();
+        File.Delete(Path.Combine(H.InstallDir, "BLocClickOnce.cer"));
+
+        Assert.Equal(0, H.Run(Path.Combine(customer, "Uninstall BLoc.exe")).Item1);
+
+        Assert.False(H.Trusted(H.StubCert()));
+        Assert.False(Directory.Exists(H.InstallDir));
+    }
+}
