@@ -69,10 +69,11 @@ internal static class Harness
     }
 
     /// <summary>
-    /// Runs the exe under Mono and presses Return on each "BLoc" message box until it exits.
-    /// Returns the exit code and what the program and the stand-ins it started printed.
+    /// Runs the exe under Mono and presses Return on each "BLoc" message box until it exits,
+    /// calling onBox first while the box is shown. Returns the exit code and what the program and
+    /// the stand-ins it started printed.
     /// </summary>
-    public static Tuple<int, string> Run(string exe)
+    public static Tuple<int, string> Run(string exe, Action onBox = null)
     {
         ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\"");
         psi.WorkingDirectory = Stubs;
@@ -86,7 +87,11 @@ internal static class Harness
             {
                 if (DateTime.Now > limit) { p.Kill(); Assert.Fail(exe + " did not finish"); }
                 foreach (string id in Xdotool("search --name ^BLoc$").Split('\n'))
-                    if (id.Trim().Length > 0) Xdotool("key --window " + id.Trim() + " Return");
+                    if (id.Trim().Length > 0)
+                    {
+                        if (onBox != null) onBox();
+                        Xdotool("key --window " + id.Trim() + " Return");
+                    }
             }
             return Tuple.Create(p.ExitCode, output.Result);
         }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using Xunit;
 using H = Harness;
 
@@ -18,14 +19,18 @@ public class UninstallTests
         Install();
         H.Seed(H.UninstallKey + @"\ours", "UrlUpdateInfo", "file:///old/BLocPPTAddIn/PowerPointAddIn2.vsto");
         H.Seed(H.UninstallKey + @"\foreign", "UrlUpdateInfo", "file:///old/Other.vsto");
+        bool keptWhileShown = false;
 
-        Assert.Equal(0, H.Run(Path.Combine(H.InstallDir, "Uninstall BLoc.exe")).Item1);
+        // The user takes two seconds to press OK; the folder the program runs from stays till then.
+        Assert.Equal(0, H.Run(Path.Combine(H.InstallDir, "Uninstall BLoc.exe"),
+            () => { Thread.Sleep(2000); keptWhileShown = Directory.Exists(H.InstallDir); }).Item1);
 
         Assert.False(H.KeyExists(H.AddinKey));
         Assert.False(H.KeyExists(H.InclusionKey));
         Assert.False(H.Trusted(H.StubCert()));
         Assert.False(H.KeyExists(H.UninstallKey + @"\ours"));
         Assert.True(H.KeyExists(H.UninstallKey + @"\foreign"));
+        Assert.True(keptWhileShown);
         Assert.True(H.GoneSoon(H.InstallDir));
     }
 

@@ -560,6 +560,7 @@ internal static class UninstallRalridex
             RalridexSetup.Unregister();
             RalridexSetup.RepairClickOnceStore();
 
+            RalridexSetup.Tell("BLoc was removed.\nClose PowerPoint if it is open.", MessageBoxIcon.Information);
             if (Directory.Exists(install))
             {
                 string exeDir = RalridexSetup.ExeDir();
@@ -571,8 +572,8 @@ internal static class UninstallRalridex
                     p.FileName = "cmd.exe";
                     // The ping sends two echoes about a second apart, so rd starts roughly one
                     // second later, after this process has exited and released the folder it runs
-                    // from. The child is not waited on, and it is started before the success
-                    // message.
+                    // from. The child is not waited on, and it is started after the success
+                    // message has been dismissed.
                     p.Arguments = "/c ping 127.0.0.1 -n 2 >nul & rd /s /q \"" + install + "\"";
                     p.CreateNoWindow = true;
                     p.UseShellExecute = false;
@@ -584,7 +585,6 @@ internal static class UninstallRalridex
                 }
             }
 
-            RalridexSetup.Tell("BLoc was removed.\nClose PowerPoint if it is open.", MessageBoxIcon.Information);
             return 0;
         }
         catch (Exception ex)
