@@ -26,9 +26,9 @@ public class InstallTests
         H.Seed(Solutions + @"\ours", "Url", "file:///old/PowerPointAddIn2.vsto");
         H.Seed(Solutions + @"\foreign", "Url", "file:///old/Other.vsto");
         H.Seed(Sxs + @"\powerpointaddin2.vsto_0000", "x", "");
-        H.Seed(Sxs + @"\other.app_0000", "x", "");
-        Directory.CreateDirectory(Path.Combine(H.AppsDir, "x", "powe..tion_0000"));
-        Directory.CreateDirectory(Path.Combine(H.AppsDir, "x", "other_0000"));
+        H.Seed(Sxs + @"\powe..tion_0000", "x", "");
+        Directory.CreateDirectory(Path.Combine(H.AppsDir, "x", "powe..vsto_0000"));
+        Directory.CreateDirectory(Path.Combine(H.AppsDir, "x", "powertool.exe_0000"));
 
         Tuple<int, string> run = H.Run(Path.Combine(customer, "Install BLoc.exe"));
 
@@ -60,9 +60,9 @@ public class InstallTests
         Assert.False(H.KeyExists(Solutions + @"\ours"));
         Assert.True(H.KeyExists(Solutions + @"\foreign"));
         Assert.False(H.KeyExists(Sxs + @"\powerpointaddin2.vsto_0000"));
-        Assert.True(H.KeyExists(Sxs + @"\other.app_0000"));
-        Assert.False(Directory.Exists(Path.Combine(H.AppsDir, "x", "powe..tion_0000")));
-        Assert.True(Directory.Exists(Path.Combine(H.AppsDir, "x", "other_0000")));
+        Assert.True(H.KeyExists(Sxs + @"\powe..tion_0000"));
+        Assert.False(Directory.Exists(Path.Combine(H.AppsDir, "x", "powe..vsto_0000")));
+        Assert.True(Directory.Exists(Path.Combine(H.AppsDir, "x", "powertool.exe_0000")));
     }
 
     [Fact]

@@ -19,6 +19,8 @@ public class UninstallTests
         Install();
         H.Seed(H.UninstallKey + @"\ours", "UrlUpdateInfo", "file:///old/BLocPPTAddIn/PowerPointAddIn2.vsto");
         H.Seed(H.UninstallKey + @"\foreign", "UrlUpdateInfo", "file:///old/Other.vsto");
+        Directory.CreateDirectory(Path.Combine(H.AppsDir, "x", "powe..vsto_0000"));
+        Directory.CreateDirectory(Path.Combine(H.AppsDir, "x", "powe..tion_0000"));
         bool keptWhileShown = false;
 
         // The user takes two seconds to press OK; the folder the program runs from stays till then.
@@ -30,6 +32,8 @@ public class UninstallTests
         Assert.False(H.Trusted(H.StubCert()));
         Assert.False(H.KeyExists(H.UninstallKey + @"\ours"));
         Assert.True(H.KeyExists(H.UninstallKey + @"\foreign"));
+        Assert.False(Directory.Exists(Path.Combine(H.AppsDir, "x", "powe..vsto_0000")));
+        Assert.True(Directory.Exists(Path.Combine(H.AppsDir, "x", "powe..tion_0000")));
         Assert.True(keptWhileShown);
         Assert.True(H.GoneSoon(H.InstallDir));
     }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -229,8 +230,8 @@ internal static class RalridexSetup
 
     /// <summary>
     /// Order matters. Stale installs are uninstalled while their Uninstall rows still exist,
-    /// because ClearRalridexUninstallKeys deletes those rows. Powe* folders are swept before and
-    /// again after the cache cleanup.
+    /// because ClearRalridexUninstallKeys deletes those rows. The add-in's store folders are swept
+    /// before and again after the cache cleanup.
     /// </summary>
     public static void RepairClickOnceStore()
     {
@@ -409,7 +410,7 @@ internal static class RalridexSetup
         for (int k = 0; k < poweKeys.Length; k++)
             DeleteMatchingSubkeys(poweKeys[k], true);
 
-        // Clear Powe* assembly entries under PackageMetadata.
+        // Clear the add-in's assembly entries under PackageMetadata.
         try
         {
             RegistryKey meta = Registry.CurrentUser.OpenSubKey(
@@ -459,7 +460,7 @@ internal static class RalridexSetup
         catch { }
     }
 
-    // Remove Powe* files and folders under the per-user Apps\2.0 store.
+    // Remove the add-in's files and folders under the per-user Apps\2.0 store.
     public static void RemovePoweFolders(bool deleteNonEmpty)
     {
         try
@@ -565,13 +566,16 @@ internal static class RalridexSetup
     private static bool IsPoweName(string name)
     {
         if (string.IsNullOrEmpty(name)) return false;
-        // Lowercased with the invariant culture, so "POWE" and "Powe" both match the prefixes.
-        string check = name.ToLowerInvariant();
-        if (check.StartsWith("powe")) return true;
-        if (check.StartsWith("powerpointaddin")) return true;
-        if (check.StartsWith("f_powe") || check.StartsWith("gc_powe") || check.StartsWith("gi_powe")) return true;
-        return false;
+        // Only this add-in's own names, alone or after f_, gc_ or gi_, in any case: in full
+        // ("PowerPointAddIn2.vsto") or as the ClickOnce store shortens a long name to its first
+        // and last four letters ("powe..vsto_..."). Other apps' names that begin with "powe" do
+        // not match.
+        return PoweName.IsMatch(name);
     }
+
+    private static readonly Regex PoweName = new Regex(
+        @"^(f_|gc_|gi_)?(powerpointaddin2|powe\.\.(vsto|din2|\.dll))([._]|$)",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     // Empty shells only. Do not delete folders that still hold files.
     public static void RemoveEmptyPoweFolders()

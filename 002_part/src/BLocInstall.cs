@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -493,21 +494,20 @@ internal static class RalridexSetup
     }
 
     /// <summary>
-    /// The match uses only the text before the first dot: "PowerPointAddIn2.vsto" gives
-    /// "powerpointaddin2". A leading dot (index 0) keeps the whole name. Any base name starting
-    /// with "powe" matches, so the later prefixes only add the f_, gc_ and gi_ forms.
+    /// Matches this add-in's own names, alone or after f_, gc_ or gi_: in full
+    /// ("PowerPointAddIn2.vsto") or as the ClickOnce store shortens a long name to its first and
+    /// last four letters ("powe..vsto_...", "powe...dll_...", "powe..din2_..."). Other apps whose
+    /// names also begin with "powe" do not match.
     /// </summary>
     private static bool IsPoweName(string name)
     {
         if (string.IsNullOrEmpty(name)) return false;
-        int dot = name.IndexOf('.');
-        string baseName = dot > 0 ? name.Substring(0, dot) : name;
-        string lower = baseName.ToLowerInvariant();
-        if (lower.StartsWith("powe")) return true;
-        if (lower.StartsWith("powerpointaddin")) return true;
-        if (lower.StartsWith("f_powe") || lower.StartsWith("gc_powe") || lower.StartsWith("gi_powe")) return true;
-        return false;
+        return PoweName.IsMatch(name);
     }
+
+    private static readonly Regex PoweName = new Regex(
+        @"^(f_|gc_|gi_)?(powerpointaddin2|powe\.\.(vsto|din2|\.dll))([._]|$)",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     public static void RemoveEmptyPoweFolders()
     {
