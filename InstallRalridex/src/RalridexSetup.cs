@@ -328,8 +328,8 @@ internal static class RalridexSetup
                     k.Close();
                     string display = dObj as string;
                     string url = uObj as string;
-                    string uninstall2 = rObj as string;
-                    if (!IsOurUninstallEntry(display, url, uninstall2))
+                    string uninstallString = rObj as string;
+                    if (!IsOurUninstallEntry(display, url, uninstallString))
                         continue;
                     if (!string.IsNullOrEmpty(url))
                         RunVstoUninstall(vstoExe, url);
@@ -380,8 +380,8 @@ internal static class RalridexSetup
                     k.Close();
                     string display = dObj as string;
                     string url = uObj as string;
-                    string uninstall2 = rObj as string;
-                    if (IsOurUninstallEntry(display, url, uninstall2))
+                    string uninstallString = rObj as string;
+                    if (IsOurUninstallEntry(display, url, uninstallString))
                         uninstall.DeleteSubKeyTree(names[i]);
                 }
                 catch { }

@@ -280,9 +280,9 @@ internal static class RalridexSetup
                     if (sub == null) continue;
                     string display = sub.GetValue("DisplayName") as string;
                     string url = sub.GetValue("UrlUpdateInfo") as string;
-                    string un = sub.GetValue("UninstallString") as string;
+                    string uninstallString = sub.GetValue("UninstallString") as string;
                     sub.Close();
-                    if (!IsOurUninstallEntry(display, url, un)) continue;
+                    if (!IsOurUninstallEntry(display, url, uninstallString)) continue;
                     if (!string.IsNullOrEmpty(url)) RunVstoUninstall(exe, url);
                 }
                 catch { }
@@ -326,9 +326,9 @@ internal static class RalridexSetup
                     if (sub == null) continue;
                     string display = sub.GetValue("DisplayName") as string;
                     string url = sub.GetValue("UrlUpdateInfo") as string;
-                    string un = sub.GetValue("UninstallString") as string;
+                    string uninstallString = sub.GetValue("UninstallString") as string;
                     sub.Close();
-                    if (IsOurUninstallEntry(display, url, un)) uninstall.DeleteSubKeyTree(keys[i]);
+                    if (IsOurUninstallEntry(display, url, uninstallString)) uninstall.DeleteSubKeyTree(keys[i]);
                 }
                 catch { }
             }
@@ -354,16 +354,16 @@ internal static class RalridexSetup
 
         try
         {
-            RegistryKey deployment = Registry.CurrentUser.OpenSubKey(root + @"\PackageMetadata", true);
+            RegistryKey meta = Registry.CurrentUser.OpenSubKey(root + @"\PackageMetadata", true);
             // This return only skips PackageMetadata; the four scans above have already run.
-            if (deployment == null) return;
-            string[] names = deployment.GetSubKeyNames();
+            if (meta == null) return;
+            string[] names = meta.GetSubKeyNames();
             int i;
             for (i = 0; i < names.Length; i++)
             {
                 try
                 {
-                    RegistryKey sub = deployment.OpenSubKey(names[i], true);
+                    RegistryKey sub = meta.OpenSubKey(names[i], true);
                     if (sub == null) continue;
                     string[] inner = sub.GetSubKeyNames();
                     int j;
@@ -380,7 +380,7 @@ internal static class RalridexSetup
                 }
                 catch { }
             }
-            deployment.Close();
+            meta.Close();
         }
         catch { }
     }
@@ -534,26 +534,26 @@ internal static class UninstallRalridex
             RalridexSetup.WarnIfPowerPointOpen();
             string install = RalridexSetup.InstallDir();
 
-            string duCer = Path.Combine(install, "BLocClickOnce.cer");
+            string cerPath = Path.Combine(install, "BLocClickOnce.cer");
             // Certificate lookup order: the install folder, then AddIn beside this program, then
             // beside this program. If none exists, certificate removal is skipped.
-            if (!File.Exists(duCer))
+            if (!File.Exists(cerPath))
             {
                 string beside = Path.Combine(RalridexSetup.ExeDir(), "AddIn", "BLocClickOnce.cer");
-                if (File.Exists(beside)) duCer = beside;
+                if (File.Exists(beside)) cerPath = beside;
                 else
                 {
                     beside = Path.Combine(RalridexSetup.ExeDir(), "BLocClickOnce.cer");
-                    if (File.Exists(beside)) duCer = beside;
+                    if (File.Exists(beside)) cerPath = beside;
                 }
             }
-            if (File.Exists(duCer))
+            if (File.Exists(cerPath))
             {
                 // An unreadable certificate throws here and ends the run with exit code 1, before
                 // any registry cleanup.
-                X509Certificate2 c = new X509Certificate2(duCer);
-                RalridexSetup.RemoveCert(c, StoreName.TrustedPublisher);
-                RalridexSetup.RemoveCert(c, StoreName.Root);
+                X509Certificate2 cer = new X509Certificate2(cerPath);
+                RalridexSetup.RemoveCert(cer, StoreName.TrustedPublisher);
+                RalridexSetup.RemoveCert(cer, StoreName.Root);
             }
 
             // Both deletes ignore failures, including keys that are already absent.
