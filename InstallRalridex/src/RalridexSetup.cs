@@ -260,10 +260,9 @@ internal static class RalridexSetup
                 {
                     RegistryKey sol = solutions.OpenSubKey(keys[i], false);
                     if (sol == null) continue;
-                    object urlObj = sol.GetValue("Url");
+                    string url = sol.GetValue("Url") as string;
                     // The subkey is closed before its tree is deleted.
                     sol.Close();
-                    string url = urlObj as string;
                     if (string.IsNullOrEmpty(url)) continue;
                     if (IsOurVstoUrl(url))
                         solutions.DeleteSubKeyTree(keys[i]);
@@ -322,13 +321,10 @@ internal static class RalridexSetup
                 {
                     RegistryKey k = uninstall.OpenSubKey(names[i], false);
                     if (k == null) continue;
-                    object dObj = k.GetValue("DisplayName");
-                    object uObj = k.GetValue("UrlUpdateInfo");
-                    object rObj = k.GetValue("UninstallString");
+                    string display = k.GetValue("DisplayName") as string;
+                    string url = k.GetValue("UrlUpdateInfo") as string;
+                    string uninstallString = k.GetValue("UninstallString") as string;
                     k.Close();
-                    string display = dObj as string;
-                    string url = uObj as string;
-                    string uninstallString = rObj as string;
                     if (!IsOurUninstallEntry(display, url, uninstallString))
                         continue;
                     if (!string.IsNullOrEmpty(url))
@@ -374,13 +370,10 @@ internal static class RalridexSetup
                 {
                     RegistryKey k = uninstall.OpenSubKey(names[i], false);
                     if (k == null) continue;
-                    object dObj = k.GetValue("DisplayName");
-                    object uObj = k.GetValue("UrlUpdateInfo");
-                    object rObj = k.GetValue("UninstallString");
+                    string display = k.GetValue("DisplayName") as string;
+                    string url = k.GetValue("UrlUpdateInfo") as string;
+                    string uninstallString = k.GetValue("UninstallString") as string;
                     k.Close();
-                    string display = dObj as string;
-                    string url = uObj as string;
-                    string uninstallString = rObj as string;
                     if (IsOurUninstallEntry(display, url, uninstallString))
                         uninstall.DeleteSubKeyTree(names[i]);
                 }

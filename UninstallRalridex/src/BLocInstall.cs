@@ -24,7 +24,7 @@ internal static class RalridexSetup
 
     public static void Tell(string text, MessageBoxIcon icon)
     {
-        System.Windows.Forms.MessageBox.Show(text, "BLoc", System.Windows.Forms.MessageBoxButtons.OK, icon);
+        MessageBox.Show(text, "BLoc", MessageBoxButtons.OK, icon);
     }
 
     /// <summary>
@@ -32,7 +32,7 @@ internal static class RalridexSetup
     /// </summary>
     public static void WarnIfPowerPointOpen()
     {
-        System.Diagnostics.Process[] procs = System.Diagnostics.Process.GetProcessesByName("POWERPNT");
+        Process[] procs = Process.GetProcessesByName("POWERPNT");
         if (procs == null || procs.Length == 0) return;
         Tell("PowerPoint is open.\nClose it, then open it again after this finishes.", MessageBoxIcon.Information);
     }
@@ -228,9 +228,8 @@ internal static class RalridexSetup
                 {
                     RegistryKey sub = solutions.OpenSubKey(names[i], false);
                     if (sub == null) continue;
-                    object urlVal = sub.GetValue("Url");
+                    string url = sub.GetValue("Url") as string;
                     sub.Close();
-                    string url = urlVal as string;
                     if (string.IsNullOrEmpty(url)) continue;
                     if (IsOurVstoUrl(url)) solutions.DeleteSubKeyTree(names[i]);
                 }
